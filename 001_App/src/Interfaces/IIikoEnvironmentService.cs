@@ -1,0 +1,12 @@
+namespace App.Interfaces
+{
+    /// <summary>
+    /// Each method finds one terminal folder, returning its path.
+    /// </summary>
+    public interface IIikoEnvironmentService
+    {
+        string TryGetInstalledPluginsFolder();
+        string TryGetPluginConfigsFolder();
+        string TryGetIikoLogsFolder();
+    }
+}

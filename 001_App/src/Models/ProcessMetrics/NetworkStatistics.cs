@@ -1,0 +1,9 @@
+namespace App.Models.ProcessMetrics
+{
+    public class NetworkStatistics
+    {
+        public long BytesSent { get; set; }
+
+        public long BytesReceived { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace App.Models.ProcessMetrics
+{
+    public class ProcessDiskUsage
+    {
+        public float ReadSpeedMB { get; set; }
+
+        public float WriteSpeedMB { get; set; }
+    }
+}

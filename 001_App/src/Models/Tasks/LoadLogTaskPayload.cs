@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace App.Models.Tasks
+{
+    public class LoadLogTaskPayload
+    {
+        [JsonProperty("file_name")]
+        public string FileName { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using App.Enums;
+using App.Interfaces;
+using App.Models;
+using Awesome.Worker.Base;
+using Serilog;
+
+namespace App.Workers;
+
+/// <summary>
+/// Sends stored Diagnostic items through the monitoring service, one batch per run.
+/// </summary>
+public class SendingDiagnosticDataWorker : SendingDataWorker<DiagnosticItem>
+{
+    public SendingDiagnosticDataWorker(ILogger logger, TerminalInfo terminalInfo, ITerminalMonitoringService monitoringService)
+        : base(logger, terminalInfo, items => monitoringService.SendDiagnosticItems(items.Item1, items.Item2, items.Item3).Wait(), StorageItemType.Diagnostic)
+    {
+    }
+}
