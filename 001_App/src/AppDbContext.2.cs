@@ -7,26 +7,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace App
 {
-	public class AppDbContext : DbContext
+	public partial class AppDbContext : DbContext
 	{
-		public DbSet<StorageItem> StorageItems { get; set; }
-		
-		public AppDbContext()
-		{
-			#if DEBUG
-
-			try
-			{
-				Database.EnsureCreated();
-			}
-			catch (Exception ex)
-			{
-				Console.WriteLine(ex.ToString());
-			}
-			
-			#endif
-		}
-		
 		protected override void OnModelCreating(ModelBuilder modelBuilder)
 		{
 			modelBuilder.Entity<StorageItem>(e =>

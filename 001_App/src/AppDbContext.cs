@@ -8,7 +8,7 @@ using App.Models;
 
 namespace App;
 
-public class AppDbContext : DbContext
+public partial class AppDbContext : DbContext
 {
 	private readonly IUpdaterPathService _pathService;
 

@@ -195,7 +195,7 @@ public sealed class MonitoringAgentTaskHandler
     /// </summary>
     private void OnLoadIikoLog(TerminalTask<LoadLogTaskPayload> task)
     {
-        LoadLogAttachment(task, RequireIikoLogsFolder(), "iiko_plugin_files_load_iiko_log");
+        LoadLogAttachment(task, RequireIikoLogsFolder, "iiko_plugin_files_load_iiko_log");
     }
 
     /// <summary>
@@ -203,13 +203,13 @@ public sealed class MonitoringAgentTaskHandler
     /// </summary>
     private void OnLoadUpdaterLog(TerminalTask<LoadLogTaskPayload> task)
     {
-        LoadLogAttachment(task, _updaterPathService.ServiceLogsFolderPath, "iiko_plugin_files_load_updater_log");
+        LoadLogAttachment(task, () => _updaterPathService.ServiceLogsFolderPath, "iiko_plugin_files_load_updater_log");
     }
 
     /// <summary>
-    /// Вкладывает лог из заранее определенной папки.
+    /// Вкладывает лог из заранее определенной папки; папка ищется внутри try, поэтому ее отсутствие завершает задачу ошибкой.
     /// </summary>
-    private void LoadLogAttachment(TerminalTask<LoadLogTaskPayload> task, string logsFolder, string operationName)
+    private void LoadLogAttachment(TerminalTask<LoadLogTaskPayload> task, Func<string> logsFolder, string operationName)
     {
         string fileCopyPath = null;
 
@@ -219,7 +219,7 @@ public sealed class MonitoringAgentTaskHandler
             // invalid name fails the task.
             var fileName = IikoPathsHelper.ValidateLogFileName(task.Payload?.FileName);
             // A copy is attached rather than the live log, and finally deletes the copy.
-            fileCopyPath = _exportService.CreateLogFileCopy(logsFolder, fileName);
+            fileCopyPath = _exportService.CreateLogFileCopy(logsFolder(), fileName);
 
             CompleteSuccess(task.Id, new { }, fileCopyPath);
         }

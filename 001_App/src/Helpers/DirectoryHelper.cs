@@ -70,7 +70,7 @@ namespace App.Helpers
 
         private static void SetFullAccessRights(string directoryPath)
         {
-            DirectorySecurity directorySecurity = Directory.GetAccessControl(directoryPath);
+            DirectorySecurity directorySecurity = new DirectoryInfo(directoryPath).GetAccessControl();
             bool isEveryoneAccessSet = false;
 
             foreach (FileSystemAccessRule rule in directorySecurity.GetAccessRules(true, true, typeof(NTAccount)))
@@ -96,7 +96,7 @@ namespace App.Helpers
                     )
                 );
 
-                Directory.SetAccessControl(directoryPath, directorySecurity);
+                new DirectoryInfo(directoryPath).SetAccessControl(directorySecurity);
             }
         }
 

@@ -20,6 +20,16 @@ public class TerminalMonitoringService : ITerminalMonitoringService
 {
     private const string MonitoringServer = "https://monitoring.agent.example";
 
+    private readonly string _monitoringServer;
+
+    /// <summary>
+    /// Without an address the items go to the default monitoring server.
+    /// </summary>
+    public TerminalMonitoringService(string monitoringServer = null)
+    {
+        _monitoringServer = string.IsNullOrWhiteSpace(monitoringServer) ? MonitoringServer : monitoringServer.TrimEnd('/');
+    }
+
     public async Task SendProcessResourcesItems(string deviceId, string componentToken, ProcessResourceUsageItem[] items)
     {
         await SendItems("processes", deviceId, componentToken, items);
@@ -71,7 +81,7 @@ public class TerminalMonitoringService : ITerminalMonitoringService
         // Each batch gets up to 40 seconds before the send is cancelled with an exception.
         httpClient.Timeout = TimeSpan.FromSeconds(40);
 
-        var path = $"{MonitoringServer}/api/v1/terminals/{deviceId}/monitoring/{resourceName}";
+        var path = $"{_monitoringServer}/api/v1/terminals/{deviceId}/monitoring/{resourceName}";
         using var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, path);
 
         httpRequestMessage.Content = new StringContent(items.ToJson(Formatting.None), null, "application/json");

@@ -27,6 +27,20 @@ public sealed class CheckNetworkWorker : BaseWorker
 		Start();
 	}
 
+	public override void Elapsed()
+	{
+		try
+		{
+			using var dbContext = App.AppContext.Container.Resolve<AppDbContext>();
+			OnNetworkTest(dbContext.StorageItems.Add);
+			dbContext.SaveChanges();
+		}
+		catch (Exception ex)
+		{
+			Logger.Error(ex, ex.Message);
+		}
+	}
+
 	private void OnNetworkTest(Func<StorageItem, Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry<StorageItem>> add)
 	{
 		var urls = new List<string>

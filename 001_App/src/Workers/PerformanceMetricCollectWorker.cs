@@ -89,6 +89,20 @@ public sealed class PerformanceMetricCollectWorker : BaseWorker
         Start();
     }
 
+    public override void Elapsed()
+    {
+        try
+        {
+            using var dbContext = App.AppContext.Container.Resolve<AppDbContext>();
+            CollectData(dbContext.StorageItems.Add);
+            dbContext.SaveChanges();
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex, ex.Message);
+        }
+    }
+
     private void CollectData(Func<StorageItem, Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry<StorageItem>> add)
     {
         var failedMetricsCount = 0;

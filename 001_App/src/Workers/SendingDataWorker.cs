@@ -11,7 +11,6 @@ using App.Extensions;
 using App.Interfaces;
 using App.Models;
 using App.Models.Config;
-using Clients.Keycloak;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 
@@ -22,19 +21,38 @@ public class SendingDataWorker<TData> : BaseWorker where TData : class
 	private static Guid _deviceGuid;
 	private readonly StorageItemType _itemType;
 	private readonly Action<(string shopName, string uniqueRevision, TData[] items)> _sendingFunc;
+
+	/// <summary>
+	/// Without an interval the worker sends once a minute. The worker starts itself.
+	/// </summary>
+	protected SendingDataWorker(
+		Serilog.ILogger logger,
+		TerminalInfo terminalInfo,
+		Action<(string shopName, string uniqueRevision, TData[] items)> sendingFunc,
+		StorageItemType itemType,
+		TimeSpan? interval = null)
+		: base(typeof(TData).Name + "SendingWorker", interval ?? TimeSpan.FromMinutes(1), logger)
+	{
+		_deviceGuid = terminalInfo.DeviceGuid;
+		_itemType = itemType;
+		_sendingFunc = sendingFunc;
+		Start();
+	}
+
 	public override void Elapsed()
 	{
 		try
 		{
 			using var dbContext = AppContext.Container.Resolve<AppDbContext>();
 
-			// Takes at most the 100 newest New items of this type per run; any older backlog waits
-			// for later runs.
+			// Takes at most the 100 newest New items of this type per run, read once, so only the
+			// items sent are marked; any older backlog waits for later runs.
 			var items = dbContext.StorageItems
 				.OrderByDescending(item => item.CreatedAt)
 				.Where(item => item.Status == StorageItemStatus.New)
 				.Where(item => item.Type == _itemType)
-				.Take(100);
+				.Take(100)
+				.ToList();
 
 			if (items.Any())
 			{

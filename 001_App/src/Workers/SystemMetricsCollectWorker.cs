@@ -1,5 +1,7 @@
 namespace App.Workers;
 
+using Autofac;
+
 using Awesome.Worker.Base;
 
 using LazyCache;
@@ -54,6 +56,20 @@ public sealed class SystemMetricsCollectWorker : BaseWorker
             });
 
         Start();
+    }
+
+    public override void Elapsed()
+    {
+        try
+        {
+            using var dbContext = App.AppContext.Container.Resolve<AppDbContext>();
+            CollectData(dbContext.StorageItems.Add);
+            dbContext.SaveChanges();
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex, ex.Message);
+        }
     }
 
     private void CollectData(Func<StorageItem, Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry<StorageItem>> add)

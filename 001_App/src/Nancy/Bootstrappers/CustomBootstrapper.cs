@@ -2,7 +2,6 @@ using App.Nancy.ModuleCatalogs;
 using App.Extensions.Builder;
 
 using Nancy;
-using Nancy.Conventions;
 using Nancy.Bootstrapper;
 using Nancy.TinyIoc;
 

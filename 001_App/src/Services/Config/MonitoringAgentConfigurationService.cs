@@ -25,6 +25,7 @@ namespace App.Services.Config
     public class MonitoringAgentConfigurationService : IRemoteConfigurationService, IDisposable
     {
         private readonly ITerminalService _terminalService;
+        private readonly IUpdaterPathService _updaterPathService;
         private readonly IAppCache _appCache;
         private readonly ILogger _logger;
         private readonly Subject<MonitoringAgentConfig> _changed;
@@ -41,12 +42,15 @@ namespace App.Services.Config
         /// <param name="terminalService">Terminal service SDK client.</param>
         /// <param name="appCache">Application cache abstraction.</param>
         /// <param name="logger">Serilog logger instance.</param>
+        /// <param name="updaterPathService">Folders shared with the updater; the config file is in its data folder.</param>
         public MonitoringAgentConfigurationService(
             ITerminalService terminalService,
             IAppCache appCache,
-            ILogger logger)
+            ILogger logger,
+            IUpdaterPathService updaterPathService)
         {
             _terminalService = terminalService;
+            _updaterPathService = updaterPathService;
             _appCache = appCache;
             _logger = logger;
             _changed = new Subject<MonitoringAgentConfig>();
@@ -219,17 +223,12 @@ namespace App.Services.Config
         }
 
         /// <summary>
-        /// Config directory under CommonApplicationData is ensured through <see cref="DirectoryHelper"/>.
+        /// Config directory (the updater's data folder) is ensured through <see cref="DirectoryHelper"/>.
         /// </summary>
         /// <returns>Absolute path to the config JSON file.</returns>
         public string GetConfigFilePath()
         {
-            var configFolder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                "VersionControl",
-                "data",
-                "Braleria.Services.MonitoringAgent"
-            );
+            var configFolder = _updaterPathService.DataFolderPath;
 
             DirectoryHelper.TryCreateDirectoryWithFullAccess(configFolder, _logger);
 

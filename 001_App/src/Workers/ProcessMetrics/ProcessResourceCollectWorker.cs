@@ -5,6 +5,7 @@ using App.Interfaces;
 using App.Models;
 using App.Models.Config;
 using App.Models.ProcessMetrics;
+using Autofac;
 using Awesome.Worker.Base;
 using LazyCache;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -20,12 +21,14 @@ public sealed class ProcessResourceCollectWorker : BaseWorker
 {
     private readonly Guid _deviceGuid;
     private readonly IRemoteConfigurationService _configurationService;
+    private readonly ProcessMetricsCollector _metricsCollector;
 
-    public ProcessResourceCollectWorker( IAppCache appCache, ILogger logger, IRemoteConfigurationService configurationService, TerminalInfo terminalInfo) 
+    public ProcessResourceCollectWorker( IAppCache appCache, ILogger logger, IRemoteConfigurationService configurationService, TerminalInfo terminalInfo, ProcessMetricsCollector metricsCollector) 
         : base(nameof(ProcessResourceCollectWorker), CalculateInterval(configurationService.Get().ProcessResourceCollectConifg.CollectWorkerInterval), logger)
     {
         _deviceGuid = terminalInfo.DeviceGuid;
         _configurationService = configurationService;
+        _metricsCollector = metricsCollector;
 
         // Config changes are throttled to one second. Null or non-positive values keep the current
         // interval.
@@ -44,12 +47,25 @@ public sealed class ProcessResourceCollectWorker : BaseWorker
         Start();
     }
 
+    public override void Elapsed()
+    {
+        try
+        {
+            using var dbContext = AppContext.Container.Resolve<AppDbContext>();
+            CollectData(dbContext.StorageItems.Add);
+            dbContext.SaveChanges();
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex, ex.Message);
+        }
+    }
+
     private void CollectData( Func<StorageItem, EntityEntry<StorageItem>?> add)
     {
         try
         {
-            var collector = new ProcessMetricsCollector();
-            List<ProcessResourceUsageItem> processMetrics = collector.GetAllProcessesMetrics();
+            List<ProcessResourceUsageItem> processMetrics = _metricsCollector.GetAllProcessesMetrics();
 
             // With limits enabled, only processes over a threshold are kept, and a run with none
             // stores nothing.
