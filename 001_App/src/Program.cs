@@ -2,6 +2,8 @@ using System.Runtime.InteropServices;
 
 using Autofac;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Nancy.Hosting.Self;
 using Serilog;
 
@@ -105,7 +107,8 @@ public static class Program
 		builder.RegisterInstance(logger).As<ILogger>().ExternallyOwned();
 		builder.RegisterInstance(terminalService).As<ITerminalService>().ExternallyOwned();
 		builder.RegisterInstance(new TerminalInfo { DeviceGuid = deviceGuid });
-		builder.RegisterInstance<IAppCache>(new CachingService());
+		// A cache of its own: CachingService's default one is shared by the whole process.
+		builder.RegisterInstance<IAppCache>(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions()))));
 
 		builder.Register(_ => new UpdaterPathService(logger, dataRoot)).As<IUpdaterPathService>().SingleInstance();
 		builder.Register(_ => new TerminalMonitoringService(monitoringServer)).As<ITerminalMonitoringService>().SingleInstance();
