@@ -100,7 +100,11 @@ public sealed class FolderTerminalService : ITerminalService, ITerminalServiceCl
 
     private void WriteJson(string path, object value)
     {
-        // Written beside and then moved, so a reader never sees half a file.
+        // Nothing is written once the stand-in is stopped. A file is written beside and then moved,
+        // so a reader never sees half of it.
+        if (_disposed)
+            return;
+
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         var temporaryPath = path + ".tmp";
         File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(value, _settings));
