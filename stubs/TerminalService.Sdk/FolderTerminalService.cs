@@ -79,10 +79,13 @@ public sealed class FolderTerminalService : ITerminalService, ITerminalServiceCl
 
     public Task TaskCompleteAsync(Guid taskId, TerminalTaskStatus status, object result, string filePath = null)
     {
-        if (!string.IsNullOrEmpty(filePath))
+        lock (_sync)
         {
-            Directory.CreateDirectory(ResultsFolder);
-            File.Copy(filePath, Path.Combine(ResultsFolder, $"{taskId}-{Path.GetFileName(filePath)}"), overwrite: true);
+            if (!_disposed && !string.IsNullOrEmpty(filePath))
+            {
+                Directory.CreateDirectory(ResultsFolder);
+                File.Copy(filePath, Path.Combine(ResultsFolder, $"{taskId}-{Path.GetFileName(filePath)}"), overwrite: true);
+            }
         }
 
         WriteJson(Path.Combine(ResultsFolder, $"{taskId}.json"), new { id = taskId, status, result });
@@ -100,15 +103,18 @@ public sealed class FolderTerminalService : ITerminalService, ITerminalServiceCl
 
     private void WriteJson(string path, object value)
     {
-        // Nothing is written once the stand-in is stopped. A file is written beside and then moved,
-        // so a reader never sees half of it.
-        if (_disposed)
-            return;
+        // Writes go one at a time and nothing is written once the stand-in is stopped. A file is
+        // written beside and then moved, so a reader never sees half of it.
+        lock (_sync)
+        {
+            if (_disposed)
+                return;
 
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        var temporaryPath = path + ".tmp";
-        File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(value, _settings));
-        File.Move(temporaryPath, path, overwrite: true);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var temporaryPath = path + ".tmp";
+            File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(value, _settings));
+            File.Move(temporaryPath, path, overwrite: true);
+        }
     }
 
     private void Poll()
