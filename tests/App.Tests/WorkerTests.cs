@@ -109,17 +109,17 @@ public class WorkerTests
     }
 
     [Fact]
-    public void NetworkCheckStoresTheFirstFailureAndEndsTheRun()
+    public void NetworkCheckStoresBothAttemptsOfEveryUrlEvenAfterAFailure()
     {
         using var agent = new TestAgent();
         agent.Resolve<CheckNetworkWorker>();
 
-        TestAgent.WaitUntil(() => agent.Items(StorageItemType.Network).Any());
-        Thread.Sleep(500);
+        // A run's items are saved together at its end.
+        TestAgent.WaitUntil(() => agent.Items(StorageItemType.Network).Any(), 120);
 
-        var item = Data(Assert.Single(agent.Items(StorageItemType.Network)));
-        Assert.Equal("https://www.google.com", (string)item["Url"]);
-        Assert.Equal(0, (double)item["SpeedKbps"]);
+        var items = agent.Items(StorageItemType.Network).Select(Data).ToList();
+        Assert.Equal(12, items.Count);
+        Assert.All(items.GroupBy(item => (string)item["Url"]), attempts => Assert.Equal(2, attempts.Count()));
     }
 
     [Fact]
@@ -129,9 +129,13 @@ public class WorkerTests
         using var agent = new TestAgent(listener.Url);
         var first = agent.Store(StorageItemType.Diagnostic, new DiagnosticItem { ComponentKey = "printer" });
         StorageItemStatus Status(StorageItem item) => agent.Items(StorageItemType.Diagnostic).Single(stored => stored.Id == item.Id).Status;
+        // An item stored while the batch is on its way is not part of it.
+        StorageItem storedDuringSend = null;
+        listener.Answer = _ => { storedDuringSend ??= agent.Store(StorageItemType.Diagnostic, new DiagnosticItem { ComponentKey = "cashbox" }); return 200; };
 
         var worker = agent.Resolve<SendingDiagnosticDataWorker>();
         TestAgent.WaitUntil(() => Status(first) == StorageItemStatus.Sended);
+        Assert.Equal(StorageItemStatus.New, Status(storedDuringSend));
         Assert.Contains(listener.Requests, request => request.Path == $"/api/v1/terminals/{agent.DeviceGuid}/monitoring/diagnostics" && request.Body.Contains("printer"));
         Assert.Contains(agent.Items(StorageItemType.Request), item => ((string)Data(item)["RequestPath"]).EndsWith("/monitoring/diagnostics"));
 

@@ -47,7 +47,7 @@ namespace App.DelegatingHandlers
                     // TerminalId stays Guid.Empty in both records.
                     dbContext.StorageItems.Add(new StorageItem()
                     {
-                        CreatedAt = DateTime.UtcNow,
+                        CreatedAt = DateTime.Now,
                         Id = Guid.NewGuid(),
                         JsonData = new RequestItem()
                         {
@@ -73,7 +73,7 @@ namespace App.DelegatingHandlers
 
                 dbContext.StorageItems.Add(new StorageItem()
                 {
-                    CreatedAt = DateTime.UtcNow,
+                    CreatedAt = DateTime.Now,
                     Id = Guid.NewGuid(),
                     JsonData = new RequestItem()
                     {

@@ -311,6 +311,7 @@ public sealed class MonitoringAgentTaskHandler
                 }
 
                 results.Add(result);
+                proc.Dispose();
             }
 
             CompleteSuccess(task.Id, results);

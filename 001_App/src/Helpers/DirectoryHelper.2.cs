@@ -18,11 +18,11 @@ namespace App.Helpers
         /// <param name="parentDirectory"> Каталог в котором будут убираться атрибут только для чтения</param>
         public static void ClearReadOnlyDeep(DirectoryInfo parentDirectory)
         {
-            // Goes one level deep: the directory itself, its files, and the files of its direct
-            // subdirectories. Deeper levels are not touched.
+            // Goes down every level: the directory itself, its files, and each subdirectory in
+            // turn.
             ClearReadOnly(parentDirectory);
             var directoryInfos = parentDirectory.GetDirectories().ToList();
-            directoryInfos.ForEach(i => { ClearReadOnly(i); });
+            directoryInfos.ForEach(i => { ClearReadOnlyDeep(i); });
         }
 
         /// <summary>
@@ -95,31 +95,29 @@ namespace App.Helpers
         private static void SetFullAccessRights(string directoryPath)
         {
             var directoryInfo = Directory.GetAccessControl(directoryPath);
-            var rules = directoryInfo.GetAccessRules(true, true, typeof(NTAccount));
+            var rules = directoryInfo.GetAccessRules(true, true, typeof(SecurityIdentifier));
+            var currentUser = WindowsIdentity.GetCurrent().User;
 
-            // Проверяем, есть ли правило для "Все" с полными правами
+            // Проверяем, есть ли правило с полными правами для учетной записи, под которой работает агент
             bool hasFullAccess = false;
-            // The account name is compared to the English "Everyone", so on localized Windows no
-            // match is found and the rule is added each time.
             foreach (FileSystemAccessRule rule in rules)
             {
                 if (rule.AccessControlType == AccessControlType.Allow &&
                     rule.FileSystemRights.HasFlag(FileSystemRights.FullControl) &&
-                    rule.IdentityReference.Value == "Everyone")
+                    rule.IdentityReference == currentUser)
                 {
                     hasFullAccess = true;
                     break;
                 }
             }
 
-            // Если нет правила с полным доступом для "Все", добавляем их
+            // Если нет правила с полным доступом для этой учетной записи, добавляем его
             if (!hasFullAccess)
             {
-                // Grants FullControl to the World SID, inherited by subfolders and files.
+                // Grants FullControl to the agent's own account, not to every local account,
+                // inherited by subfolders and files.
                 var fileSystemAccessRule = new FileSystemAccessRule(
-                    new SecurityIdentifier(
-                        WellKnownSidType.WorldSid,
-                        null), FileSystemRights.FullControl, InheritanceFlags.ContainerInherit |
+                    currentUser, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit |
                                                              InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
                 directoryInfo.AddAccessRule(fileSystemAccessRule);
                 Directory.SetAccessControl(directoryPath, directoryInfo);

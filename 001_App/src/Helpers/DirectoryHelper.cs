@@ -71,24 +71,26 @@ namespace App.Helpers
         private static void SetFullAccessRights(string directoryPath)
         {
             DirectorySecurity directorySecurity = new DirectoryInfo(directoryPath).GetAccessControl();
-            bool isEveryoneAccessSet = false;
+            // Full access goes to the account the agent runs under, not to every local account.
+            SecurityIdentifier currentUser = WindowsIdentity.GetCurrent().User;
+            bool isUserAccessSet = false;
 
-            foreach (FileSystemAccessRule rule in directorySecurity.GetAccessRules(true, true, typeof(NTAccount)))
+            foreach (FileSystemAccessRule rule in directorySecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
                 if (rule.AccessControlType == AccessControlType.Allow
                     && rule.FileSystemRights.HasFlag(FileSystemRights.FullControl)
-                    && rule.IdentityReference.Value == "Everyone")
+                    && rule.IdentityReference == currentUser)
                 {
-                    isEveryoneAccessSet = true;
+                    isUserAccessSet = true;
                     break;
                 }
             }
 
-            if (!isEveryoneAccessSet)
+            if (!isUserAccessSet)
             {
                 directorySecurity.AddAccessRule(
                     new FileSystemAccessRule(
-                        new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                        currentUser,
                         FileSystemRights.FullControl,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.None,

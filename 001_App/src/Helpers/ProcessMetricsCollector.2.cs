@@ -59,6 +59,8 @@ namespace App.Helpers
                 {
                 }
             });
+            foreach (var process in processes)
+                process.Dispose();
             // Highest CPU first, with memory as the tie-break.
             var result = processMetrics.OrderByDescending(p=>p.CpuUsage).ThenByDescending(p=>p.MemoryUsage).ToList();
             return result;
@@ -85,9 +87,16 @@ namespace App.Helpers
         /// </summary>
         private float GetProcessCpuUsage(Process process)
         {
-            // The counter instance is looked up by process name, so processes sharing a name (e.g.
-            // "svchost") can report a sibling's value.
-            using (var cpuCounter = new PerformanceCounter("Process", "% Processor Time", process.ProcessName))
+            // Processes sharing a name (e.g. "svchost") get instances "svchost", "svchost#1", ...,
+            // so the instance is the one whose "ID Process" is this process's id.
+            var instanceName = new PerformanceCounterCategory("Process").GetInstanceNames()
+                .Where(name => name == process.ProcessName || name.StartsWith(process.ProcessName + "#"))
+                .First(name =>
+                {
+                    using (var idCounter = new PerformanceCounter("Process", "ID Process", name, true))
+                        return idCounter.RawValue == process.Id;
+                });
+            using (var cpuCounter = new PerformanceCounter("Process", "% Processor Time", instanceName))
             {
                 // The first NextValue always returns 0; the second, taken 100 ms later, gives the
                 // rate over that window.
@@ -116,12 +125,16 @@ namespace App.Helpers
         private float GetTotalPhysicalMemoryInMB()
         {
             using (var searcher = new ManagementObjectSearcher("SELECT TotalVisibleMemorySize FROM Win32_OperatingSystem"))
+            using (var results = searcher.Get())
             {
-                foreach (ManagementObject obj in searcher.Get())
+                foreach (ManagementObject obj in results)
                 {
-                    // The WMI value is in kilobytes, and integer division truncates, e.g. 8388607
-                    // KB becomes 8191 MB.
-                    return Convert.ToInt64(obj["TotalVisibleMemorySize"]) / 1024; // Возвращает в MB
+                    using (obj)
+                    {
+                        // The WMI value is in kilobytes, and integer division truncates, e.g. 8388607
+                        // KB becomes 8191 MB.
+                        return Convert.ToInt64(obj["TotalVisibleMemorySize"]) / 1024; // Возвращает в MB
+                    }
                 }
             }
             return 0;

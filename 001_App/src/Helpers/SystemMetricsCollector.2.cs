@@ -59,8 +59,10 @@ public class SystemMetricsCollector
 
         // Win32_OperatingSystem yields one row and the loop returns on it. The final return 0 is
         // reached only when the query yields no rows.
-        foreach (var obj in searcher.Get())
+        using var results = searcher.Get();
+        foreach (var obj in results)
         {
+            using var row = obj;
             // TotalVisibleMemorySize is in kilobytes, so dividing by 1024 matches Available
             // MBytes. Example: 8388608 KB gives 8192 MB, and with 2048 MB available the result is
             // 6144 / 8192 = 0.75.

@@ -39,13 +39,12 @@ public sealed class CheckNetworkWorker : BaseWorker
         list.Add("https://plugin.monitoring.example");
         list.Add("https://ru.iiko.help/resources/Storage/archive/PDF/UG_iikoOffice_5.1.pdf");
 
-        // Declared outside the loops, so a failure record carries the ContentLength of the last
-        // successful response.
-        long content = 0;
         foreach (var item in list)
         {
             for (int i = 1; i <= 2; i++)
             {
+                // Declared per attempt, so a failure record carries a ContentLength of 0.
+                long content = 0;
                 try
                 {
                     // A new HttpClient per attempt, passed through LoggerMessageHandler, keeps
@@ -84,7 +83,7 @@ public sealed class CheckNetworkWorker : BaseWorker
                                     Status = StorageItemStatus.New,
                                     Type = StorageItemType.Network
                                 });
-                                return;
+                                continue;
                             }
                             double totalSeconds = stopwatch.Elapsed.TotalSeconds;
                             // Bytes become kilobits per second: 1,048,576 bytes in 2 s gives

@@ -53,14 +53,13 @@ public sealed class CheckNetworkWorker : BaseWorker
 			"https://ru.iiko.help/resources/Storage/archive/PDF/UG_iikoOffice_5.1.pdf"
 		};
 
-		// Declared outside both loops, so a failure record carries the length of the last
-		// successful response in this run.
-		long contentLength = 0;
 		foreach (var url in urls)
 		{
 			// Each URL is requested twice, and every attempt stores its own record.
 			for (int i = 1; i <= 2; i++)
 			{
+				// Declared per attempt, so a failure record carries a length of 0.
+				long contentLength = 0;
 				try
 				{
 					using var client = new HttpClient(App.AppContext.Container.Resolve<LoggerMessageHandler>());
@@ -99,9 +98,9 @@ public sealed class CheckNetworkWorker : BaseWorker
 							Type = StorageItemType.Network
 						});
 
-						// The first failed request ends the whole run, so the remaining attempts
-						// and URLs are skipped.
-						return;
+						// A failed request is recorded, and the remaining attempts and URLs are
+						// still measured.
+						continue;
 					}
 
 					var seconds = sw.Elapsed.TotalSeconds;

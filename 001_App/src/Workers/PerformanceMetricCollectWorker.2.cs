@@ -67,7 +67,7 @@ public sealed class PerformanceMetricCollectWorker : BaseWorker
             add(new StorageItem()
             {
                 Id = Guid.NewGuid(),
-                CreatedAt = DateTime.UtcNow,
+                CreatedAt = DateTime.Now,
                 Status = StorageItemStatus.New,
                 Type = StorageItemType.PerformanceMetric,
                 JsonData = CollectMetric(category, parameter, instance).ToJson()
@@ -92,7 +92,10 @@ public sealed class PerformanceMetricCollectWorker : BaseWorker
         {
             if (performanceCounterCategory.CounterExists(parameter))
             {
-                using (PerformanceCounter performanceCounter = new PerformanceCounter(performanceCounterCategory.CategoryName, parameter))
+                // A multi-instance category (e.g. Processor) is read at the given instance, a
+                // single-instance one (e.g. Memory) without one.
+                var instanceName = performanceCounterCategory.CategoryType == PerformanceCounterCategoryType.MultiInstance ? instance : string.Empty;
+                using (PerformanceCounter performanceCounter = new PerformanceCounter(performanceCounterCategory.CategoryName, parameter, instanceName))
                 {
                     // Rate counters return 0 on their first read, so a second sample one second
                     // later gives the real value.

@@ -117,7 +117,7 @@ public sealed class PerformanceMetricCollectWorker : BaseWorker
                 add(new StorageItem
                 {
                     Id = Guid.NewGuid(),
-                    CreatedAt = DateTime.UtcNow,
+                    CreatedAt = DateTime.Now,
                     Status = StorageItemStatus.New,
                     Type = StorageItemType.PerformanceMetric,
                     JsonData = new PerformanceMetricItem

@@ -43,7 +43,7 @@ namespace App.Nancy.Modules
                 // Items are stored as JSON with status New; nothing is sent from here.
                 _dbContext.StorageItems.Add(new StorageItem
                 {
-                    CreatedAt = DateTime.UtcNow,
+                    CreatedAt = DateTime.Now,
                     Id = Guid.NewGuid(),
                     Status = Enums.StorageItemStatus.New,
                     Type = Enums.StorageItemType.Diagnostic,
@@ -67,7 +67,7 @@ namespace App.Nancy.Modules
 
                 _dbContext.StorageItems.Add(new StorageItem
                 {
-                    CreatedAt = DateTime.UtcNow,
+                    CreatedAt = DateTime.Now,
                     Id = Guid.NewGuid(),
                     Status = Enums.StorageItemStatus.New,
                     Type = Enums.StorageItemType.Request,

@@ -38,7 +38,7 @@ namespace App.Nancy.Modules
 
                 _dbContext.StorageItems.Add(new StorageItem
                 {
-                    CreatedAt = DateTime.UtcNow,
+                    CreatedAt = DateTime.Now,
                     Id = Guid.NewGuid(),
                     Status = StorageItemStatus.New,
                     Type = StorageItemType.Diagnostic,
@@ -62,7 +62,7 @@ namespace App.Nancy.Modules
 
                 _dbContext.StorageItems.Add(new StorageItem
                 {
-                    CreatedAt = DateTime.UtcNow,
+                    CreatedAt = DateTime.Now,
                     Id = Guid.NewGuid(),
                     Status = StorageItemStatus.New,
                     Type = StorageItemType.Request,

@@ -187,7 +187,7 @@ namespace App.Services.Config
             }
             catch (Exception ex)
             {
-                _logger.Information(ex, "An error occurred while saving the config: {ErrorMessage}", ex.Message);
+                _logger.Error(ex, "An error occurred while saving the config: {ErrorMessage}", ex.Message);
             }
         }
 

@@ -37,8 +37,8 @@ namespace App.Workers.ProcessMetrics
                     return;
                 }
 
-                // Uses local time, while MonitoringModule stamps its records with UtcNow; only
-                // ProcessResources rows are matched here.
+                // Uses local time, as every record's CreatedAt does; only ProcessResources rows are
+                // matched here.
                 var createTimeToDelete = DateTime.Now - hours.Hours();
                 var storageItems = dbContext.StorageItems
                     .Where(item => item.Type == Enums.StorageItemType.ProcessResources && item.CreatedAt < createTimeToDelete);
