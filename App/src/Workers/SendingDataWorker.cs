@@ -20,7 +20,7 @@ public class SendingDataWorker<TData> : BaseWorker where TData : class
 {
 	private static Guid _deviceGuid;
 	private readonly StorageItemType _itemType;
-	private readonly Action<(string shopName, string uniqueRevision, TData[] items)> _sendingFunc;
+	private readonly Action<(string deviceId, string componentToken, TData[] items)> _sendingFunc;
 
 	/// <summary>
 	/// Without an interval the worker sends once a minute. The worker starts itself.
@@ -28,7 +28,7 @@ public class SendingDataWorker<TData> : BaseWorker where TData : class
 	protected SendingDataWorker(
 		Serilog.ILogger logger,
 		TerminalInfo terminalInfo,
-		Action<(string shopName, string uniqueRevision, TData[] items)> sendingFunc,
+		Action<(string deviceId, string componentToken, TData[] items)> sendingFunc,
 		StorageItemType itemType,
 		TimeSpan? interval = null)
 		: base(typeof(TData).Name + "SendingWorker", interval ?? TimeSpan.FromMinutes(1), logger)

@@ -18,7 +18,7 @@ public class SendingDiagnosticDataWorker : SendingDataWorker<DiagnosticItem>
 		: base(
 			logger,
 			terminalInfo,
-			args => { monitoringService.SendDiagnosticItems(args.shopName, args.uniqueRevision, args.items).Wait(); },
+			args => { monitoringService.SendDiagnosticItems(args.deviceId, args.componentToken, args.items).Wait(); },
 			StorageItemType.Diagnostic)
 	{
 	}

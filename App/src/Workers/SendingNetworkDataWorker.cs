@@ -18,7 +18,7 @@ public class SendingNetworkDataWorker : SendingDataWorker<NetworkItem>
         : base(
             logger,
             terminalInfo,
-            args => { monitoringService.SendNetworkItems(args.shopName, args.uniqueRevision, args.items).Wait(); },
+            args => { monitoringService.SendNetworkItems(args.deviceId, args.componentToken, args.items).Wait(); },
             StorageItemType.Network)
     {
     }

@@ -19,7 +19,7 @@ public class SendingPerformanceMetricDataWorker : SendingDataWorker<PerformanceM
         : base(
             logger,
             terminalInfo,
-            args => { monitoringService.SendPerformanceMetricItems(args.shopName, args.uniqueRevision, args.items).Wait(); },
+            args => { monitoringService.SendPerformanceMetricItems(args.deviceId, args.componentToken, args.items).Wait(); },
             StorageItemType.PerformanceMetric)
     {
     }

@@ -30,7 +30,7 @@ public class SendingProcessResourceDataWorker : SendingDataWorker<ProcessResourc
             terminalInfo,
             args =>
             {
-                monitoringService.SendProcessResourcesItems(args.shopName, args.uniqueRevision, args.items).Wait();
+                monitoringService.SendProcessResourcesItems(args.deviceId, args.componentToken, args.items).Wait();
             },
             StorageItemType.ProcessResources,
             CalculateInterval(configurationService.Get().ProcessResourceCollectConifg.SendWorkerInterval))

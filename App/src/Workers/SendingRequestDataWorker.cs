@@ -18,7 +18,7 @@ public class SendingRequestDataWorker : SendingDataWorker<RequestItem>
         : base(
             logger,
             terminalInfo,
-            args => { monitoringService.SendRequestItems(args.shopName, args.uniqueRevision, args.items).Wait(); },
+            args => { monitoringService.SendRequestItems(args.deviceId, args.componentToken, args.items).Wait(); },
             StorageItemType.Request)
     {
     }

@@ -30,7 +30,7 @@ public class SendingSystemResourcesDataWorker : SendingDataWorker<SystemResource
 			terminalInfo,
 			args =>
 			{
-				monitoringService.SendSystemResourcesItems(args.shopName, args.uniqueRevision, args.items).Wait();
+				monitoringService.SendSystemResourcesItems(args.deviceId, args.componentToken, args.items).Wait();
 			}, 
 			StorageItemType.SystemResources,
 			CalculateInterval(configurationService.Get().SystemMetricsCollectConfig.SendWorkerInterval))
