@@ -5,8 +5,7 @@ namespace App.Interfaces
     public interface IFileExportService
     {
         /// <summary>
-        /// Each export method returns a string, which is presumably the path of the archive or copy
-        /// it creates.
+        /// Each export method returns the path of the archive or copy it creates.
         /// </summary>
         string ExportDirectoryToZip(string exportName, string sourceDirectoryPath);
         string ExportSubdirectoriesToZip(string exportName, string baseDirectoryPath, IReadOnlyList<string> subdirectoryNames);

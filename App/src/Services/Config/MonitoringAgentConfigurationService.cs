@@ -110,9 +110,8 @@ namespace App.Services.Config
             MonitoringAgentConfig result = null;
             try
             {
-                string configFile = string.Empty;
                 // GetConfigFilePath also creates the config folder when needed.
-                configFile = GetConfigFilePath();
+                string configFile = GetConfigFilePath();
                 if (File.Exists(configFile))
                 {
                     return result = GetConfigAsObject(File.ReadAllText(configFile));
